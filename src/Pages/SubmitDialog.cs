@@ -26,12 +26,12 @@ public sealed class SubmitDialog : ContentDialog
     private bool _busy;
     public bool Submitted { get; private set; }
 
-    public SubmitDialog(User user, Project project, string? fixedCat)
+    public SubmitDialog(User user, Project project, string? fixedCat = null)
     {
         _user = user; _project = project; _fixedCat = fixedCat;
-        var canCats = Cats.All.Where(c => user.Perm(c.Key) >= 2).ToList();
+        var canCats = Cats.All.Where(c => user.Perm(c.k) >= 2).ToList();
         // Empty when no category has permission 2 or higher; the submit check then rejects it.
-        _cat = fixedCat ?? canCats.FirstOrDefault().Key ?? "";
+        _cat = fixedCat ?? canCats.FirstOrDefault().k ?? "";
 
         Title = "提交内容"; PrimaryButtonText = "提交"; CloseButtonText = "取消";
         DefaultButton = ContentDialogButton.Primary; MinWidth = 420;
