@@ -15,6 +15,7 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        Api.BaseUrl = Environment.GetEnvironmentVariable("ZALVAREL_SERVER") ?? Api.BaseUrl;
         var w = new MainWindow();
         AppState.Window = w;
         try

@@ -10,11 +10,12 @@ static class TestEnv
 {
     public static readonly string Home = Directory.CreateTempSubdirectory("zalvarel-tests").FullName;
 
-    /// Settings and Downloads go to a temporary folder before anything touches them (../shared/NOTES.md).
+    /// Settings, Downloads and the download cache go to a temporary folder before anything touches them (../shared/NOTES.md).
     [ModuleInitializer]
     internal static void Init()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("TMPDIR", Home);
     }
 }
