@@ -13,11 +13,13 @@ public sealed partial class StandIn
         public int Id;
         public string Username = "", Password = "", Name = "", Studio = "", Position = "", Phone = "", AvatarVer = "";
         public Dictionary<string, int> Perms = new();
-        public bool CanMeeting;
+        public bool CanMeeting, AiEnabled;
+        public long AiLimit;
         public byte[]? Avatar;
     }
     public sealed class ProjectRec { public int Id; public string Name = ""; public List<int> Members = new(); }
-    sealed class Seed { public List<UserRec> Users = new(); public List<ProjectRec> Projects = new(); }
+    public sealed class ModelRec { public int Id; public string Name = ""; public bool Vision; }
+    sealed class Seed { public List<UserRec> Users = new(); public List<ProjectRec> Projects = new(); public List<ModelRec> AiModels = new(); }
     sealed record FileRec(int Id, int ProjectId, string Cat, string Name, string Ext, int UploaderId, string Date,
                           string Version, string Intro, byte[] Data, byte[]? Icon);
     // ToId is 0 for a project group message, else the receiver of a one-to-one message.
@@ -45,6 +47,7 @@ public sealed partial class StandIn
             new JsonSerializerOptions { IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
         _users = seed.Users.ToDictionary(u => u.Id);
         _projects = seed.Projects;
+        _models = seed.AiModels;
     }
 
     public static WebApplication Create(string[] args)
@@ -85,6 +88,7 @@ public sealed partial class StandIn
                 me = _users[uid];
             }
             if (a == "poll") return await Poll(me, N("since"), N("wait"), c.RequestAborted);
+            if (a == "ai_send") return await AiSend(c, me, N("model_id"), P("text"), f.Files["file"], P("name"));
             lock (_lock)
                 return a switch
                 {
@@ -102,6 +106,16 @@ public sealed partial class StandIn
                     "send" => Send(me, P("conv"), P("type"), P("content"), N("duration"), P("name"), f.Files["file"]),
                     "chat_read" => ChatRead(me, P("conv"), N("last_id")),
                     "chat_file" => ChatFile(me, N("id")),
+                    "meeting_active" => MeetingActive(me, N("project_id")),
+                    "meeting_start" => MeetingStart(me, N("project_id"), P("title")),
+                    "meeting_leave" => MeetingLeave(me, N("id")),
+                    "meeting_end" => MeetingEnd(me, N("id")),
+                    "meeting_join" => MeetingJoin(me, N("id")),
+                    "meeting_poll" => MeetingPoll(me, N("id"), N("since")),
+                    "meeting_signal" => MeetingSignal(me, N("id"), N("to"), P("type"), P("data")),
+                    "ai_info" => AiInfo(me),
+                    "ai_history" => AiHistory(me, N("before")),
+                    "ai_new" => AiNew(me),
                     _ => Fail(404, "未知接口"),
                 };
         }
