@@ -7,6 +7,7 @@ namespace ZalvaRel.Pages;
 public sealed partial class ShellPage : Page
 {
     private readonly ChatPage _chat = new();
+    private string? _chatConv;   // the conversation the chat page keeps open while another tab shows
 
     public ShellPage()
     {
@@ -37,6 +38,7 @@ public sealed partial class ShellPage : Page
 
     private void Nav_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
     {
+        if (Body.Content is ChatPage) _chatConv = AppState.ActiveConv;
         Body.Content = (args.SelectedItem as NavigationViewItem)?.Tag switch
         {
             "project" => new ProjectPage(),
@@ -45,6 +47,7 @@ public sealed partial class ShellPage : Page
             "mine" => new MinePage(),
             _ => new HomePage(),
         };
+        AppState.ActiveConv = Body.Content is ChatPage ? _chatConv : null;
     }
 
     private void OpenConv(string key)
