@@ -9,6 +9,7 @@ namespace ZalvaRel;
 public static class ChatPoller
 {
     private static CancellationTokenSource? _cts;
+    private static readonly object _gate = new();
     public static event Action<List<Msg>>? Messages;
 
     public static void Start()
@@ -30,14 +31,16 @@ public static class ChatPoller
                     // current cursor, then long-poll from there.
                     var (msgs, latest) = await Api.Poll(Settings.ChatSince, Settings.ChatSince == 0 ? 0 : 20, ct);
                     // Advance the cursor only after a successful poll, so a failed request retries
-                    // from the same point.
-                    Settings.ChatSince = latest;
+                    // from the same point. Under the gate a Stop that came first wins: the answer
+                    // belongs to the session it ended.
+                    lock (_gate) { if (ct.IsCancellationRequested) break; Settings.ChatSince = latest; }
                     failures = 0;
                     if (msgs.Count > 0)
                     {
                         // Handlers and toasts touch UI state, so they run on the window's
                         // dispatcher, not the polling thread.
-                        dq.TryEnqueue(() => { Messages?.Invoke(msgs); Notify(msgs); });
+                        // Stop also runs there, so one that came first drops these.
+                        dq.TryEnqueue(() => { if (ct.IsCancellationRequested) return; Messages?.Invoke(msgs); Notify(msgs); });
                     }
                 }
                 catch (AuthException) { break; }
@@ -57,11 +60,14 @@ public static class ChatPoller
     /// previous user's messages don't leak into the new session.
     public static void Stop()
     {
-        // Reset before cancelling; an in-flight poll that completes afterwards may still write a
-        // cursor back.
-        Settings.ChatSince = 0;
-        _cts?.Cancel();
-        _cts = null;
+        // Reset and cancel under the gate, so an in-flight poll that completes afterwards sees the
+        // cancellation and writes no cursor back.
+        lock (_gate)
+        {
+            Settings.ChatSince = 0;
+            _cts?.Cancel();
+            _cts = null;
+        }
     }
 
     /// Windows toast for messages that won't be visible (window hidden, or in

@@ -126,8 +126,11 @@ public sealed partial class ChatPage : Page
         if (_cur is null || Msgs.Count == 0) return;
         try
         {
-            // Paging cursor is the id of the oldest loaded message.
-            var items = await Api.History(_cur.Key, Msgs[0].M.Id);
+            // Paging cursor is the id of the oldest loaded message. As in OpenConv, a page that
+            // returns after the user switched conversations is dropped.
+            var c = _cur;
+            var items = await Api.History(c.Key, Msgs[0].M.Id);
+            if (_cur?.Key != c.Key) return;
             // Inserting from the end at index 0 keeps the page's own order. For example, [a,b,c]
             // goes in as c, then b, then a, ending as a,b,c before the existing messages.
             for (int i = items.Count - 1; i >= 0; i--) Msgs.Insert(0, new MsgVM(items[i], _me.Id));
@@ -196,7 +199,9 @@ public sealed partial class ChatPage : Page
 
     void AddSent(Msg m)
     {
-        if (Msgs.All(v => v.M.Id != m.Id)) Msgs.Add(new MsgVM(m, _me.Id));
+        // A send can finish after the user has opened another conversation; its message then stays
+        // out of this pane.
+        if (m.Conv == _cur?.Key && Msgs.All(v => v.M.Id != m.Id)) Msgs.Add(new MsgVM(m, _me.Id));
         ScrollBottom();
         _ = ReloadAsync();
     }
@@ -219,9 +224,10 @@ public sealed partial class ChatPage : Page
         SendText.Text = "正在发送：" + f.Name;
         SendRing.IsIndeterminate = true;
         SendPct.Text = "";
+        string path = null;
         try
         {
-            var (path, fname) = await Pick.ToCache(f);
+            (path, var fname) = await Pick.ToCache(f);
             SendRing.IsIndeterminate = false;
             // Progress p runs from 0 to 1 and is enqueued on the page's dispatcher so controls are
             // touched on the UI thread. For example, 0.42 sets the ring to 42 and the text to
@@ -233,6 +239,8 @@ public sealed partial class ChatPage : Page
             AddSent(m);
         }
         catch (Exception ex) { AppState.Toast(string.IsNullOrEmpty(ex.Message) ? "发送失败" : ex.Message); }
+        // The cache copy from Pick.ToCache is ours to delete once the send is over.
+        if (path is not null) File.Delete(path);
         SendBar.Visibility = Visibility.Collapsed;
         _sending = false;
     }

@@ -65,6 +65,8 @@ public sealed class SubmitDialog : ContentDialog
         // Blocks every close path, including Escape and the close button, while an upload runs;
         // _busy is cleared before Hide() on success so that this handler lets the close through.
         Closing += (_, a) => { if (_busy) a.Cancel = true; };
+        // The cache copy from Pick.ToCache is ours: deleted when the dialog closes, submitted or not.
+        Closed += (_, _) => { if (_path != null) File.Delete(_path); };
         UpdateApkBox();
     }
 
@@ -72,6 +74,7 @@ public sealed class SubmitDialog : ContentDialog
 
     private void Reset()
     {
+        if (_path != null) File.Delete(_path);
         _path = null; _fname = ""; _pickBtn.Content = "选择文件";
         _version.Text = ""; _intro.Text = "";
         UpdateApkBox();
@@ -88,7 +91,9 @@ public sealed class SubmitDialog : ContentDialog
         { AppState.Toast("安装包模块只能上传 APK 文件"); return; }
         try
         {
+            var old = _path;
             (_path, _fname) = await Pick.ToCache(f);
+            if (old != null) File.Delete(old);
             _pickBtn.Content = "已选：" + _fname;
         }
         catch (Exception ex) { AppState.Toast(ex.Message); }
@@ -104,7 +109,7 @@ public sealed class SubmitDialog : ContentDialog
         if (_cat == "apk" && string.IsNullOrWhiteSpace(_version.Text)) { AppState.Toast("请填写版本号"); return; }
 
         // Disables all inputs so the category, file and fields cannot change mid-upload.
-        _busy = true; IsPrimaryButtonEnabled = false; IsSecondaryButtonEnabled = false; _pickBtn.IsEnabled = false;
+        _busy = true; IsPrimaryButtonEnabled = false; IsSecondaryButtonEnabled = false; _pickBtn.IsEnabled = false; _cats.IsEnabled = false;
         _progBox.Visibility = Visibility.Visible; _ring.IsIndeterminate = false; _ring.Value = 0; _pct.Text = "正在上传… 0%";
         try
         {
@@ -116,6 +121,6 @@ public sealed class SubmitDialog : ContentDialog
             // _busy must be false before Hide(), or the Closing handler cancels the close.
             Submitted = true; _busy = false; Hide();
         }
-        catch (Exception ex) { AppState.Toast(string.IsNullOrEmpty(ex.Message) ? "提交失败" : ex.Message); _busy = false; IsPrimaryButtonEnabled = true; IsSecondaryButtonEnabled = true; _pickBtn.IsEnabled = true; _progBox.Visibility = Visibility.Collapsed; }
+        catch (Exception ex) { AppState.Toast(string.IsNullOrEmpty(ex.Message) ? "提交失败" : ex.Message); _busy = false; IsPrimaryButtonEnabled = true; IsSecondaryButtonEnabled = true; _pickBtn.IsEnabled = true; _cats.IsEnabled = true; _progBox.Visibility = Visibility.Collapsed; }
     }
 }
