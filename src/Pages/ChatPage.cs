@@ -214,6 +214,8 @@ public sealed partial class ChatPage : Page
     async Task SendPicked(Windows.Storage.StorageFile f, string forced)
     {
         if (f is null || _cur is null || _sending) return;
+        // The file goes to the conversation it was picked in, even if another opens while it copies.
+        string conv = _cur.Key;
         string ext = Path.GetExtension(f.Name).TrimStart('.').ToLowerInvariant();
         // A forced type wins over the extension. The image picker always sends as "image".
         string type = forced ?? (Fmt.ImgExt.Contains(ext) ? "image"
@@ -232,7 +234,7 @@ public sealed partial class ChatPage : Page
             // Progress p runs from 0 to 1 and is enqueued on the page's dispatcher so controls are
             // touched on the UI thread. For example, 0.42 sets the ring to 42 and the text to
             // "42".
-            var m = await Api.Send(_cur.Key, type, "", path, fname, 0, p => DispatcherQueue.TryEnqueue(() =>
+            var m = await Api.Send(conv, type, "", path, fname, 0, p => DispatcherQueue.TryEnqueue(() =>
             {
                 SendRing.Value = p * 100; SendPct.Text = $"{(int)(p * 100)}";
             }));
