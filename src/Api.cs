@@ -125,7 +125,7 @@ public static class Api
         var projects = J.Arr(j, "projects").Select(o => new Project(J.I(o, "id"), J.S(o, "name"))).ToList();
         // Every category in Cats.All gets an entry, whether or not the server listed it under
         // perms.
-        var perms = Cats.All.ToDictionary(c => c.Item1, c => (int)J.I(j["perms"], c.Item1));
+        var perms = Cats.All.ToDictionary(c => c.Item1, c => J.I(j["perms"], c.Item1));
         return new User(J.I(j, "id"), J.S(j, "username"), J.S(j, "name"), J.S(j, "studio"), J.S(j, "position"),
                         J.S(j, "phone"), J.S(j, "avatar_ver"), projects, perms, J.B(j, "can_meeting"));
     }

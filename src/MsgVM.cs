@@ -18,7 +18,7 @@ public class MsgVM
     public HorizontalAlignment Align => Mine ? HorizontalAlignment.Right : HorizontalAlignment.Left;
     public string Header => Mine ? Fmt.ShortTime(M.Time) : M.FromName + (string.IsNullOrWhiteSpace(M.FromPos) ? "" : " · " + M.FromPos) + " · " + Fmt.ShortTime(M.Time);
     public Brush Bubble => (Brush)Application.Current.Resources[Mine ? "SkyDeepBrush" : "GlassBrush"];
-    public Brush Fg => Mine ? (Brush)new SolidColorBrush(Colors.White) : (Brush)Application.Current.Resources["InkBrush"];
+    public Brush Fg => Mine ? new SolidColorBrush(Colors.White) : (Brush)Application.Current.Resources["InkBrush"];
 
     public Visibility TextVis => M.Type == "text" ? Visibility.Visible : Visibility.Collapsed;
     public Visibility ImageVis => M.Type == "image" ? Visibility.Visible : Visibility.Collapsed;

@@ -26,7 +26,7 @@ public sealed class Watermark : UserControl
         if (s.Width < 10 || s.Height < 10) return;
         _c.Clip = new RectangleGeometry { Rect = new Windows.Foundation.Rect(0, 0, s.Width, s.Height) };
         const double w = 190;
-        const double h = 190.0 * 79 / 540; // 按原图 540x79 比例
+        const double h = w * 79 / 540; // 按原图 540x79 比例
         const double dx = w + 50;
         const double dy = h + 64;
         var diag = Math.Sqrt(s.Width * s.Width + s.Height * s.Height);

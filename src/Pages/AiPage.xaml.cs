@@ -167,13 +167,13 @@ public sealed partial class AiPage : Page
                     AppState.Toast("当前模型不支持图片，请在右上角切换支持图片的模型");
                     return;
                 }
-                var b64 = await AiStore.PrepareImage(f);
-                _att = new AiPending(b64, f.Name, true);
+                var path = await AiStore.PrepareImage(f);
+                _att = new AiPending(path, f.Name, true);
             }
             else
             {
-                var (b64, name) = await Pick.ToCache(f);
-                _att = new AiPending(b64, name, false);
+                var (path, name) = await Pick.ToCache(f);
+                _att = new AiPending(path, name, false);
             }
         }
         catch (Exception ex) { AppState.Toast(string.IsNullOrEmpty(ex.Message) ? "读取文件失败" : ex.Message); }

@@ -116,13 +116,12 @@ namespace ZalvaRel.Pages
             // With skip set, the page is marked as left without any server call, so a later
             // Unloaded sends nothing either.
             if (skip) return;
-            int id = _id;
             // The server calls run off the UI thread and are fire-and-forget; each is caught
             // separately so a failed end still attempts the leave.
             _ = Task.Run(async () =>
             {
-                try { if (end) await Api.MeetingEnd(id); } catch { }
-                try { await Api.MeetingLeave(id); } catch { }
+                try { if (end) await Api.MeetingEnd(_id); } catch { }
+                try { await Api.MeetingLeave(_id); } catch { }
             });
         }
 
